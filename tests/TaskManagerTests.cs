@@ -73,6 +73,20 @@ public class TaskManagerTests
     }
 
     [Fact]
+    public async Task JobsQueuedBackToBackEachWakeAnIdleRunner()
+    {
+        await WithStartedHost(services => services.AddTransient<WordCountJob>(), (manager, _) =>
+        {
+            var ids = new[] { "a", "a b", "a b c" }.Select(manager.AddTask<WordCountJob>).ToArray();
+
+            foreach (var id in ids)
+            {
+                WaitForCompleted(manager, e => e.Id == id, TimeSpan.FromSeconds(5));
+            }
+        }, threadCount: 3);
+    }
+
+    [Fact]
     public async Task FailingJobsCompleteWithErrorAndEngineGoesOn()
     {
         await WithStartedHost(services => services.AddTransient<WordCountJob>().AddTransient<ThrowingJob>(), (manager, _) =>

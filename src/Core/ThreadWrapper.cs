@@ -24,7 +24,8 @@ public class ThreadWrapper
 
     /// <summary>
     /// Returns true only when an idle runner has had its signal set. It returns false for the
-    /// maintenance thread and for busy runners, which makes callers try the next thread.
+    /// maintenance thread, for busy runners and for runners already signalled but not yet awake,
+    /// which makes callers try the next thread.
     /// </summary>
     public bool SignalTaskAvailable()
     {
@@ -33,7 +34,7 @@ public class ThreadWrapper
             return false;
         }
 
-        if (taskRunnerThreadContext.IsProcessingTask)
+        if (taskRunnerThreadContext.IsProcessingTask || taskRunnerThreadContext.ProcessMessageSignal.WaitOne(0))
         {
             return false;
         }
