@@ -1,6 +1,6 @@
 /*
- * Checks the rules the engine's jobs rest on: the settled thread count, the single claim of a job
- * and when a recurring entry is due.
+ * Checks the rules the engine's jobs rest on: the settled thread count, the single claim of a job,
+ * when a recurring entry is due and which completed records the pool cleanup drops.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Norvodor.TaskManagerLibrary.Core;
@@ -43,6 +43,30 @@ public class RulesTests
         recurring.CreateTask();
 
         Assert.False(recurring.IsReady());
+    }
+
+    [Fact]
+    public void CleanupDropsRecordsCompletedOverAnHourAgo()
+    {
+        var pool = new ConcurrentTaskPool();
+        var old = new CompletedTask(DateTime.UtcNow.AddHours(-2));
+        var recent = new CompletedTask(DateTime.UtcNow);
+        pool.AppendTask(old);
+        pool.AppendTask(recent);
+        pool.GetNextTask();
+        pool.GetNextTask();
+
+        pool.Cleanup();
+
+        Assert.Equal([recent], pool.GetAllTasks());
+    }
+
+    private class CompletedTask : TaskWrapper
+    {
+        public CompletedTask(DateTime completedDateTimeUtc) : base(typeof(WordCountJob), null)
+        {
+            CompletedDateTimeUtc = completedDateTimeUtc;
+        }
     }
 
     private static int SettledThreadCount(int requested)

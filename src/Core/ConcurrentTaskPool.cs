@@ -52,7 +52,10 @@ public class ConcurrentTaskPool
         // The cutoff is one hour before now, taken from completedExpiration.
         var expiration = DateTime.UtcNow.Subtract(completedExpiration);
 
-        completedTasks.TakeWhile(e => e.CompletedDateTimeUtc < expiration);
+        while (completedTasks.FirstOrDefault()?.CompletedDateTimeUtc < expiration)
+        {
+            completedTasks.TryTake(out _);
+        }
     }
 
     private static readonly TimeSpan completedExpiration = TimeSpan.FromHours(1);
