@@ -142,7 +142,7 @@ public class TaskManagerTests
         });
     }
 
-    internal static async Task WithStartedHost(Action<IServiceCollection> register, Action<ITaskManager, IHost> test,
+    private static async Task WithStartedHost(Action<IServiceCollection> register, Action<ITaskManager, IHost> test,
         int threadCount = 0)
     {
         var builder = Host.CreateApplicationBuilder();
@@ -162,7 +162,7 @@ public class TaskManagerTests
         }
     }
 
-    internal static TaskProperties WaitForCompleted(ITaskManager manager, Func<TaskProperties, bool> match, TimeSpan timeout)
+    private static TaskProperties WaitForCompleted(ITaskManager manager, Func<TaskProperties, bool> match, TimeSpan timeout)
     {
         return WaitFor(manager, e => e.State == TaskStateEnum.Completed && match(e), timeout);
     }
