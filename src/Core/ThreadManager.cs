@@ -21,7 +21,7 @@ public class ThreadManager : ITaskManager
 
     /// <summary>
     /// Shared by reference with the maintenance thread, so entries added after Start are still
-    /// picked up.
+    /// picked up. Both sides lock the list itself.
     /// </summary>
     private readonly List<RecurringTaskContext> recurringTasks = [];
     
@@ -65,12 +65,15 @@ public class ThreadManager : ITaskManager
     /// </summary>
     public void AddRecurrentTask<T>(TimeSpan frequency, object? executionContext = null) where T : IAsyncTaskDefinition
     {
-        recurringTasks.Add(new RecurringTaskContext
+        lock (recurringTasks)
         {
-            ExecutionContext = executionContext,
-            Frequency = frequency,
-            TaskDefinitionType = typeof(T)
-        });
+            recurringTasks.Add(new RecurringTaskContext
+            {
+                ExecutionContext = executionContext,
+                Frequency = frequency,
+                TaskDefinitionType = typeof(T)
+            });
+        }
         
         threadContext.Logger.LogTrace("Registered new recurrent Task of type: {Name} with frequency: {frequency}", typeof(T).Name, frequency);
     }
@@ -178,7 +181,14 @@ public class ThreadManager : ITaskManager
                 poolCleanupLastRun = DateTime.UtcNow;
             }
             
-            foreach (var recurringTask in context.RecurringTasks.ToArray())
+            RecurringTaskContext[] recurringTasksCopy;
+
+            lock (context.RecurringTasks)
+            {
+                recurringTasksCopy = context.RecurringTasks.ToArray();
+            }
+
+            foreach (var recurringTask in recurringTasksCopy)
             {
                 if (recurringTask.IsReady())
                 {
