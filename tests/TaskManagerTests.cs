@@ -139,7 +139,7 @@ public class TaskManagerTests
             var record = manager.GetAllTasks().Single(e => e.Id == id);
             Assert.Equal(TaskStateEnum.Completed, record.State);
             Assert.IsAssignableFrom<OperationCanceledException>(record.LastError);
-        });
+        }, threadCount: 64);
     }
 
     private static async Task WithStartedHost(Action<IServiceCollection> register, Action<ITaskManager, IHost> test,

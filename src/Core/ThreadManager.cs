@@ -109,8 +109,16 @@ public class ThreadManager : ITaskManager
         // receives the same token.
         cancellationTokenSource.Cancel();
         
-        // After 20 seconds Stop returns, whether or not every thread has signalled.
-        WaitHandle.WaitAll(threads.Select(e => e.ThreadStoppedSignal).ToArray(), TimeSpan.FromSeconds(20));
+        // After 20 seconds Stop returns, whether or not every thread has signalled. WaitAll takes at
+        // most 64 handles, so they are waited on in groups against one deadline.
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+
+        foreach (var threadStoppedSignals in threads.Select(e => e.ThreadStoppedSignal).Chunk(64))
+        {
+            var remaining = deadline - DateTime.UtcNow;
+
+            WaitHandle.WaitAll(threadStoppedSignals, remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero);
+        }
     }
 
     /// <summary>
