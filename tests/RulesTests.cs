@@ -20,12 +20,12 @@ public class RulesTests
     }
 
     [Fact]
-    public void MaskReservedClaimsJobOnlyOnce()
+    public void MarkReservedClaimsJobOnlyOnce()
     {
         var task = new TaskWrapper(typeof(WordCountJob), null);
 
-        Assert.True(task.MaskReserved());
-        Assert.False(task.MaskReserved());
+        Assert.True(task.MarkReserved());
+        Assert.False(task.MarkReserved());
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 /*
  * Wraps one queued job with its definition type and execution context, and records its lifecycle
- * on the inherited properties. A runner first calls MaskReserved to claim the job. It then calls
+ * on the inherited properties. A runner first calls MarkReserved to claim the job. It then calls
  * ExecuteWithExceptionHandling, which resolves the definition from a scoped provider, runs it and
  * stores the result or the error.
  */
@@ -25,7 +25,7 @@ public class TaskWrapper : TaskProperties
     /// The lock makes the Waiting check and the switch to Running one step, so if two runners hold
     /// the same job only one of them gets true.
     /// </summary>
-    public bool MaskReserved()
+    public bool MarkReserved()
     {
         lock (threadLock)
         {

@@ -136,7 +136,7 @@ public class ThreadManager : ITaskManager
             
             // Null means nothing is waiting; a failed claim means another runner already took the
             // job.
-            if (nextTask == null || nextTask.MaskReserved() == false)
+            if (nextTask == null || nextTask.MarkReserved() == false)
             {
                 return;
             }
