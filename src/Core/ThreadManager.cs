@@ -54,7 +54,7 @@ public class ThreadManager : ITaskManager
         // Any stops at the first thread that accepts the signal, so at most one idle runner wakes.
         // If every runner is busy, none wakes and the job waits for a later signal or a one-minute
         // timeout.
-        var any = threads.Any(e => e.SignalTaskAvailable());
+        threads.Any(e => e.SignalTaskAvailable());
 
         return newTask.Id;
     }
@@ -207,7 +207,7 @@ public class ThreadManager : ITaskManager
                     context.TaskPool.AppendTask(task);
 
                     // Wakes at most one idle runner, as AddTask does.
-                    var any = context.Threads.Any(e => e.SignalTaskAvailable());
+                    context.Threads.Any(e => e.SignalTaskAvailable());
                 }
             }
         });
